@@ -9,8 +9,8 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Text;
 
-using CoreGraphics;
-using Foundation;
+using static Eltador.MacInterop.CoreGraphics;
+using static Eltador.MacInterop.Foundation;
 
 namespace Eltador.MacInterop;
 

@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-using CoreFoundation;
+using static Eltador.MacInterop.CoreFoundation;
 
 namespace Eltador.MacInterop;
 
