@@ -379,9 +379,9 @@ public static class Foundation {
                 : new UserDefaults(ptr);
 
         public static bool IsStageManagerEnabled() {
-            // The domain name is passed with its .plist suffix; a null result, either from Current
+            // The domain is named without a .plist suffix; a null result, either from Current
             // or from the lookup, is reported as disabled.
-            var plist = Current?.PersistentDomainForName("com.apple.WindowManager.plist");
+            var plist = Current?.PersistentDomainForName("com.apple.WindowManager");
             if (plist == null || !plist.TryGetValue("GloballyEnabled", out var dictValue)) {
                 return false;
             }

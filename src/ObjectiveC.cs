@@ -258,8 +258,9 @@ public static class ObjectiveC {
         MethodDelegates.Add(d);
 
         // Without SelectorOverride the CLR method name becomes the selector, so a method taking
-        // arguments needs an override containing the colons.
-        if(!class_addMethod(this, attribute.SelectorOverride ?? m.Name, d, typeCodeBuilder.ToString()))
+        // arguments needs an override containing the colons. A class method goes to the metaclass.
+        var target = attribute.IsClassMethod ? new Receiver(object_getClass(this)) : Receiver;
+        if(!class_addMethod(target, attribute.SelectorOverride ?? m.Name, d, typeCodeBuilder.ToString()))
           throw new InvalidOperationException($"Failed to add Objective-C method for {m}");
       }
 
@@ -339,8 +340,10 @@ public static class ObjectiveC {
     /// </summary>
     protected override bool ReleaseHandle() => true;
 
-    [return: NotNullIfNotNull("object")]
-    public static implicit operator Receiver?(Object? @object) => @object?.Receiver;
+    /// <summary>
+    /// A null Object reaches the runtime as nil.
+    /// </summary>
+    public static implicit operator Receiver(Object? @object) => @object?.Receiver ?? new Receiver(0);
     [return: NotNullIfNotNull("class")]
     public static implicit operator Receiver?(Class? @class) => @class?.Receiver;
   }
