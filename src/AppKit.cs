@@ -156,7 +156,7 @@ public static class AppKit
             // Returns an empty array when no matching applications exist or the array pointer is
             // null.
             var arr = Foundation.Array.FromPointer(objc_msgSend(Class, "runningApplicationsWithBundleIdentifier:",
-                bundleIdentifier));
+                (Foundation.String)bundleIdentifier));
             
             if (arr == null)
             {
@@ -282,8 +282,8 @@ public static class AppKit
 
         public void OrderWindowRelativeTo(WindowPlacement order, Window otherWin)
         {
-            // otherWin must not be null; its handle is read directly.
-            objc_msgSend(this, "orderWindow:relativeTo:", (IntPtr)(int)order, otherWin.Handle);
+            // orderWindow:relativeTo: takes otherWin's window number; a null otherWin sends 0, all windows.
+            objc_msgSend(this, "orderWindow:relativeTo:", (IntPtr)(int)order, objc_msgSend(otherWin, "windowNumber"));
         }
 
         public WindowObserver GetObserver(string notification, Action callback)
