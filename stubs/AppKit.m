@@ -3,7 +3,7 @@
    of their own. Only what the library sends, plus -orderedIndex and -isVisible to read the order
    back. */
 #import <Foundation/Foundation.h>
-#include <X11/Xlib.h>
+#include "display.h"
 #include <signal.h>
 #include <unistd.h>
 
@@ -206,23 +206,14 @@ static NSMutableDictionary *applications;
 /* The pointer of the X display, with Cocoa's origin at the bottom left of the screen. */
 + (NSPoint) mouseLocation
 {
-  Display *display = XOpenDisplay(NULL);
-  NSPoint location = NSMakePoint(0, 0);
-  Window root, child;
-  int rootX, rootY, windowX, windowY;
+  int x, y, height;
   unsigned int mask;
 
-  if (display == NULL)
+  if (!queryPointer(&x, &y, &height, &mask))
     {
-      return location;
+      return NSMakePoint(0, 0);
     }
-  if (XQueryPointer(display, DefaultRootWindow(display), &root, &child, &rootX, &rootY,
-                    &windowX, &windowY, &mask))
-    {
-      location = NSMakePoint(rootX, DisplayHeight(display, DefaultScreen(display)) - rootY);
-    }
-  XCloseDisplay(display);
-  return location;
+  return NSMakePoint(x, height - y);
 }
 
 @end
