@@ -132,7 +132,7 @@ public static class AppKit
         /// <summary>
         /// Indicates whether the app is hidden.
         /// </summary>
-        public bool IsHidden => (ulong)objc_msgSend(this, "isHidden") > 0;
+        public bool IsHidden => (byte)objc_msgSend(this, "isHidden") > 0;
 
         /// <summary>
         /// The currently running application of this process.
@@ -184,12 +184,12 @@ public static class AppKit
         /// <summary>
         /// Sends a terminate signal to the application.
         /// </summary>
-        public bool Terminate() => (ulong)objc_msgSend(this, "terminate") != 0;
+        public bool Terminate() => (byte)objc_msgSend(this, "terminate") != 0;
 
         /// <summary>
         /// Hides the application and all the windows it owns.
         /// </summary>
-        public bool Hide() => (ulong)objc_msgSend(this, "hide") != 0;
+        public bool Hide() => (byte)objc_msgSend(this, "hide") != 0;
 
 
         public override bool Equals(object? obj)
@@ -253,8 +253,8 @@ public static class AppKit
         /// </summary>
         public const int NSWindowOut = 0;
 
-        public const uint NSWindowAbove = 0;
-        public const uint NSWindowBelow = 0;
+        public const int NSWindowAbove = 1;
+        public const int NSWindowBelow = -1;
 
         public const string NSWindowWillMiniaturizeNotification = "NSWindowWillMiniaturizeNotification";
 

@@ -19,6 +19,7 @@ public static class CoreFoundation {
     private static extern nint CFStringGetCStringPtr(String cfStr, uint encoding);
 
     [DllImport(CoreFoundationLib, EntryPoint = "CFStringGetCString")]
+    [return: MarshalAs(UnmanagedType.U1)]
     private static extern bool CFStringGetCString(String cfStr, byte[] buffer, int bufferSize, uint encoding);
 
     [DllImport(CoreFoundationLib, EntryPoint = "CFStringGetLength")]
@@ -108,17 +109,15 @@ public static class CoreFoundation {
                 // normal, so the copying path below handles it.
                 return _strCache = Marshal.PtrToStringAnsi(ptr);
             } else {
-                // Length counts UTF-16 code units, not UTF-8 bytes, so this buffer has room for
-                // the terminating NUL plus one byte per unit; a string whose UTF-8 form is longer
-                // fails the copy and throws below.
-                var buffer = new byte[Length + 1];
+                // Length counts UTF-16 code units, each at most three UTF-8 bytes, so this buffer
+                // has room for any string's UTF-8 form plus the terminating NUL.
+                var buffer = new byte[Length * 3 + 1];
                 bool success = CFStringGetCString(this, buffer, buffer.Length, Utf8Encoding);
                 if(!success) {
                     throw new InvalidOperationException("Could not encode string as UTF8.");
                 }
-                // The last byte is dropped because it is reserved for the NUL terminator; for a
-                // 5-unit ASCII string the buffer is 6 bytes and 5 are decoded.
-                return _strCache = Encoding.UTF8.GetString(buffer, 0, buffer.Length-1);
+                // The text ends at the NUL terminator.
+                return _strCache = Encoding.UTF8.GetString(buffer, 0, Array.IndexOf(buffer, (byte)0));
             }
         }
 

@@ -190,10 +190,10 @@ public static class Foundation {
         public bool IsReadable {
             get {
                 nint ptr;
-                // The native method returns a BOOL in the low bits of the return register; any
-                // nonzero value counts as success. Errors are not reported because the error
+                // The native method returns a BOOL in the low byte of the return register; any
+                // nonzero value there counts as success. Errors are not reported because the error
                 // argument is zero.
-                bool success = Convert.ToBoolean((long)ObjectiveC.objc_msgSend(this, "getResourceValue:forKey:error:", out ptr, IsReadableKey, IntPtr.Zero));
+                bool success = Convert.ToBoolean((byte)ObjectiveC.objc_msgSend(this, "getResourceValue:forKey:error:", out ptr, IsReadableKey, IntPtr.Zero));
                 if (!success) {
                     return false;
                 }
@@ -223,7 +223,7 @@ public static class Foundation {
         public static explicit operator bool?(Number number)
             => number == null
                 ? null
-                : (nuint)ObjectiveC.objc_msgSend(number, "boolValue") > 0;
+                : (byte)ObjectiveC.objc_msgSend(number, "boolValue") > 0;
     }
 
     public class Dictionary : ObjectiveC.Object, IReadOnlyDictionary<string, ObjectiveC.Object>
@@ -318,7 +318,7 @@ public static class Foundation {
         public Foundation.Dictionary AllHTTPHeaderFields
             => Dictionary.FromPointer(ObjectiveC.objc_msgSend(this, "allHTTPHeaderFields"));
 
-        protected internal UrlRequest(nint ptr) : base(ptr, false) { }
+        protected internal UrlRequest(nint ptr, bool transferringOwnership = false) : base(ptr, transferringOwnership) { }
 
         public UrlRequest(string url) : this((Url)url) { }
         public UrlRequest(Url url) : base(ObjectiveC.objc_msgSend(Class, "requestWithURL:", url), false) { }
@@ -328,16 +328,16 @@ public static class Foundation {
         public UrlRequest(Uri uri) : this(uri.ToString()) { }
 
         /// <summary>
-        /// Makes a mutable copy of this request.
+        /// Makes a mutable copy of this request; the wrapper owns the copy.
         /// </summary>
         public MutableUrlRequest MutableCopy()
-            => new MutableUrlRequest(ObjectiveC.objc_msgSend(this, "mutableCopy"));
+            => new MutableUrlRequest(ObjectiveC.objc_msgSend(this, "mutableCopy"), true);
     }
 
     public class MutableUrlRequest : UrlRequest
     {
         public new static readonly ObjectiveC.Class Class = new ObjectiveC.Class("NSMutableURLRequest");
-        protected internal MutableUrlRequest(nint ptr) : base(ptr) { }
+        protected internal MutableUrlRequest(nint ptr, bool transferringOwnership = false) : base(ptr, transferringOwnership) { }
         public MutableUrlRequest(string url) : this((Url)url) { }
         public MutableUrlRequest(Url url) : base(ObjectiveC.objc_msgSend(Class, "requestWithURL:", url)) { }
 
@@ -360,12 +360,14 @@ public static class Foundation {
     public class UserDefaults : ObjectiveC.Object
     {
         public static readonly ObjectiveC.Class Class = new ObjectiveC.Class("NSUserDefaults");
-        public UserDefaults(nint handle) : base(handle, false) { }
+        public UserDefaults(nint handle, bool transferringOwnership = false) : base(handle, transferringOwnership) { }
         public static UserDefaults Current {
             get {
-                // The object is allocated and then initialized; the result of init is ignored, so
-                // the wrapper keeps the pointer returned by alloc.
-                var defaults = FromPointer(ObjectiveC.objc_msgSend(Class, "alloc"));
+                // The object is allocated, its reference handed to the wrapper, and then
+                // initialized; the result of init is ignored, so the wrapper keeps the pointer
+                // returned by alloc.
+                var handle = ObjectiveC.objc_msgSend(Class, "alloc");
+                var defaults = handle == 0 ? null : new UserDefaults(handle, true);
                 if (defaults != null) {
                     ObjectiveC.objc_msgSend(defaults, "init");
                 }
@@ -411,10 +413,10 @@ public static class Foundation {
         public static readonly FileManager Default = new FileManager(ObjectiveC.objc_msgSend(FileManagerClass, "defaultManager"));
         protected FileManager(nint ptr) : base(ptr, false) { }
         /// <summary>
-        /// The flags combine to 7 (user 1, local 2, network 4). Create is false and no error is
-        /// returned, so a missing folder yields null.
+        /// The user's domain alone, as the call takes a single domain. Create is false and no error
+        /// is returned, so a missing folder yields null.
         /// </summary>
-        public Url DocumentsUrl => Url.FromPointer(ObjectiveC.objc_msgSend(this, "URLForDirectory:inDomain:appropriateForURL:create:error:", (nint)SearchPathDirectory.NSDocumentDirectory, (nint)(SearchPathDomainMask.NSUserDomainMask | SearchPathDomainMask.NSLocalDomainMask | SearchPathDomainMask.NSNetworkDomainMask), IntPtr.Zero, false, IntPtr.Zero));
+        public Url DocumentsUrl => Url.FromPointer(ObjectiveC.objc_msgSend(this, "URLForDirectory:inDomain:appropriateForURL:create:error:", (nint)SearchPathDirectory.NSDocumentDirectory, (nint)SearchPathDomainMask.NSUserDomainMask, IntPtr.Zero, false, IntPtr.Zero));
     }
 
     /// <summary>

@@ -69,14 +69,16 @@ public static class ObjectiveC {
   internal static extern nint object_getClass(Receiver @object);
 
   [DllImport(LibObjC)]
-  internal static extern string object_getClassName(Receiver @object);
+  internal static extern nint object_getClassName(Receiver @object);
 
   [DllImport(LibObjC)]
+  [return: MarshalAs(UnmanagedType.U1)]
   internal static extern bool class_addMethod(
     Receiver @class, Selector selector, Delegate method,
     [MarshalAs(UnmanagedType.LPUTF8Str)] string types);
 
   [DllImport(LibObjC)]
+  [return: MarshalAs(UnmanagedType.U1)]
   internal static extern bool class_addProtocol(Receiver @class, Receiver protocol);
 
   [DllImport(LibObjC)]
@@ -109,7 +111,7 @@ public static class ObjectiveC {
     /// </summary>
     private static readonly ImmutableDictionary<Type, char> TypeCodes = new Dictionary<Type, char> {
       [typeof(void)]   = 'v',
-      [typeof(nint)]   = 'L',
+      [typeof(nint)]   = 'q',
       [typeof(int)]    = 'i',
       [typeof(float)]  = 'f',
       [typeof(double)] = 'd',
@@ -315,7 +317,8 @@ public static class ObjectiveC {
 
       if(!Cache.TryGetValue(name, out var result)) {
         result = new Selector(sel_registerName(name));
-        Cache.Add(name, result);
+        // Two threads may both miss; either entry holds the same runtime pointer.
+        Cache.AddOrUpdate(name, result);
       }
 
       return result;

@@ -19,7 +19,16 @@ public class WebKit
 
     public class WebViewConfiguration : ObjectiveC.Object
     {
-        public static readonly Class Class = new("WKWebViewConfiguration");
+        public static readonly Class Class;
+
+        /// <summary>
+        /// Loads WebKit first, as WebView does, so the class is found before any web view is made.
+        /// </summary>
+        static WebViewConfiguration()
+        {
+            NativeLibrary.Load(LibraryName);
+            Class = new Class("WKWebViewConfiguration");
+        }
 
         protected WebViewConfiguration(IntPtr ptr) : base(ptr)
         {
@@ -33,7 +42,16 @@ public class WebKit
 
     public class UserContentController : ObjectiveC.Object
     {
-        public static readonly Class Class = new("WKUserContentController");
+        public static readonly Class Class;
+
+        /// <summary>
+        /// Loads WebKit first, as WebView does, so the class is found before any web view is made.
+        /// </summary>
+        static UserContentController()
+        {
+            NativeLibrary.Load(LibraryName);
+            Class = new Class("WKUserContentController");
+        }
 
         protected UserContentController(IntPtr ptr)
             : base(ptr)
@@ -56,7 +74,16 @@ public class WebKit
             AtDocumentEnd = 1
         }
 
-        public static readonly Class Class = new("WKUserScript");
+        public static readonly Class Class;
+
+        /// <summary>
+        /// Loads WebKit first, as WebView does, so the class is found before any web view is made.
+        /// </summary>
+        static UserScript()
+        {
+            NativeLibrary.Load(LibraryName);
+            Class = new Class("WKUserScript");
+        }
 
         protected UserScript(IntPtr ptr)
             : base(ptr)

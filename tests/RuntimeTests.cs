@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Eltador.MacInterop;
 using Xunit;
 using static Eltador.MacInterop.ObjectiveC;
@@ -21,6 +22,7 @@ public class RuntimeTests
         var className = ObjectiveC.Object.ClassOf(dictionary).Name;
         Assert.Contains("Dictionary", className);
         Assert.StartsWith("{" + className + "} ", dictionary.ToString());
+        Assert.Equal(className, Marshal.PtrToStringAnsi(object_getClassName(dictionary)));
     }
 
     [Fact]

@@ -15,6 +15,17 @@ public class CoreFoundationTests
         text.Dispose();
         Assert.Throws<InvalidOperationException>(() => text.ToString());
     }
+
+    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation")]
+    private static extern CoreFoundation.String CFStringCreateWithCString(nint allocator, [MarshalAs(UnmanagedType.LPUTF8Str)] string text, uint encoding);
+
+    /// <summary>A string made natively has no text cached, and no direct pointer when it is not ASCII.</summary>
+    [Fact]
+    public void NativeNonAsciiStringIsCopied()
+    {
+        using var text = CFStringCreateWithCString(0, "Grüße, 世界", CoreFoundation.String.Utf8Encoding);
+        Assert.Equal("Grüße, 世界", text.ToString());
+    }
 }
 
 [Collection("X display")]

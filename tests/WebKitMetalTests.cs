@@ -31,9 +31,12 @@ public class WebViewTests
     [Fact]
     public void UserScriptsAreAdded()
     {
+        // The scripts are made before any web view, which loads WebKit too.
+        var first = WebKit.UserScript.Create("first()", WebKit.UserScript.UserScriptInjectionTime.AtDocumentStart, true);
+        var second = WebKit.UserScript.Create("second()", WebKit.UserScript.UserScriptInjectionTime.AtDocumentEnd, false);
         var controller = new WebKit.WebView().Configuration.UserContentController;
-        controller.AddUserScript(WebKit.UserScript.Create("first()", WebKit.UserScript.UserScriptInjectionTime.AtDocumentStart, true));
-        controller.AddUserScript(WebKit.UserScript.Create("second()", WebKit.UserScript.UserScriptInjectionTime.AtDocumentEnd, false));
+        controller.AddUserScript(first);
+        controller.AddUserScript(second);
 
         var scripts = Foundation.Array.FromPointer(objc_msgSend(controller, "userScripts")).Select(s => new Receiver(s))
             .Select(s => (Foundation.String.FromPointer(objc_msgSend(s, "source")).ToString(),
