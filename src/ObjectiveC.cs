@@ -95,7 +95,7 @@ public static class ObjectiveC {
 
     internal readonly Receiver Receiver;
 
-    [DllImport("/usr/lib/libobjc.dylib")]
+    [DllImport(LibObjC)]
     private static extern nint class_getName(nint classPtr);
 
     public string Name { get; }
@@ -256,7 +256,8 @@ public static class ObjectiveC {
 
         d = m.CreateDelegate(attribute.DelegateType);
 
-        // for some reason, without this line the GC will clean up the deleagtes.
+        // The runtime holds only the function pointer, so without this line the GC would collect
+        // the delegates.
         MethodDelegates.Add(d);
 
         // Without SelectorOverride the CLR method name becomes the selector, so a method taking
@@ -280,7 +281,7 @@ public static class ObjectiveC {
   }
 
   public class Selector : CriticalHandle {
-    [DllImport("/usr/lib/libobjc.dylib")]
+    [DllImport(LibObjC)]
     internal static extern nint sel_registerName([MarshalAs(UnmanagedType.LPUTF8Str)] string selectorName);
 
     public override bool IsInvalid => handle is 0;
