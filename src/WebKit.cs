@@ -102,7 +102,7 @@ public class WebKit
             var src = objc_msgSend(Foundation.String.Class, "stringWithUTF8String:", source);
             var instance = objc_msgSend(new Receiver(handle), "initWithSource:injectionTime:forMainFrameOnly:",
                 src,
-                (IntPtr)(long)injectionTime,
+                (IntPtr)injectionTime,
                 (IntPtr)Convert.ToInt64(forMainFrameOnly));
             return new UserScript(instance);
         }
@@ -134,7 +134,7 @@ public class WebKit
             objc_msgSend(this, "configuration"));
 
         /// <summary>
-        /// The respondor responsible for navigation.
+        /// The responder responsible for navigation.
         /// </summary>
         public ObjectiveC.Object? NavigationDelegate
         {
@@ -169,8 +169,7 @@ public class WebKit
         /// </summary>
         private static nint CreateWithFrame(CoreGraphics.Rect frame)
         {
-            var ptr = objc_msgSend(new Receiver(objc_msgSend(Class, "alloc")), "initWithFrame:", frame);
-            return ptr;
+            return objc_msgSend(new Receiver(objc_msgSend(Class, "alloc")), "initWithFrame:", frame);
         }
 
         public Foundation.Url Url => Foundation.Url.FromPointer(objc_msgSend(this, "URL"));
