@@ -30,7 +30,7 @@ public static class AppKit
     }
 
     /// <summary>
-    /// Cast to int and widened to a pointer when sent, so Below goes out as -1.
+    /// Widened to a pointer when sent, so Below goes out as -1.
     /// </summary>
     public enum WindowPlacement
     {
@@ -270,9 +270,8 @@ public static class AppKit
 
         public WindowCollectionBehavior CollectionBehavior
         {
-            // The native value is signed-extended first and then reinterpreted as the flag bits.
-            get => (WindowCollectionBehavior)(ulong)(long)objc_msgSend(this, "collectionBehavior");
-            set => objc_msgSend(this, "setCollectionBehavior:", (IntPtr)(ulong)value);
+            get => (WindowCollectionBehavior)objc_msgSend(this, "collectionBehavior");
+            set => objc_msgSend(this, "setCollectionBehavior:", (IntPtr)value);
         }
 
         public void OrderFrontRegardless()
@@ -283,7 +282,7 @@ public static class AppKit
         public void OrderWindowRelativeTo(WindowPlacement order, Window otherWin)
         {
             // orderWindow:relativeTo: takes otherWin's window number; a null otherWin sends 0, all windows.
-            objc_msgSend(this, "orderWindow:relativeTo:", (IntPtr)(int)order, objc_msgSend(otherWin, "windowNumber"));
+            objc_msgSend(this, "orderWindow:relativeTo:", (IntPtr)order, objc_msgSend(otherWin, "windowNumber"));
         }
 
         public WindowObserver GetObserver(string notification, Action callback)
